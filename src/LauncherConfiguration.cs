@@ -28,9 +28,18 @@ public sealed class LauncherConfiguration
         if (!File.Exists(path))
             return new LauncherConfiguration();
 
-        var json = File.ReadAllText(path);
         var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-        var configuration = JsonSerializer.Deserialize<LauncherConfiguration>(json, options) ?? new LauncherConfiguration();
+        LauncherConfiguration configuration;
+        try
+        {
+            var json = File.ReadAllText(path);
+            configuration = JsonSerializer.Deserialize<LauncherConfiguration>(json, options) ?? new LauncherConfiguration();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            // A damaged or unreadable file falls back to the defaults, as a missing one does.
+            return new LauncherConfiguration();
+        }
 
         // Preserve explicit fallback addresses from existing installations while
         // moving the primary download path to L2Pegasus-owned infrastructure.

@@ -41,7 +41,9 @@ internal static class LauncherUpdater
             if (!Path.GetExtension(currentExecutable).Equals(".exe", StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            var updateDirectory = Path.Combine(Path.GetTempPath(), "L2Pegasus", "LauncherUpdates");
+            // Staged beside the launcher, where only those who may replace it can write, so the
+            // verified file is the one that runs.
+            var updateDirectory = Path.Combine(AppContext.BaseDirectory, "LauncherUpdates");
             Directory.CreateDirectory(updateDirectory);
             var downloadedExecutable = Path.Combine(updateDirectory, $"MireDex-{remoteVersion}.exe");
             var partialExecutable = downloadedExecutable + ".download";
